@@ -85,6 +85,7 @@ public class MainForm : Form
         _licenseState = LicenseState.LoadOrInitialize();
         _isSecondaryInstance = DetectSecondaryInstance();
 
+        StartPosition = FormStartPosition.Manual; // 既定の WindowsDefaultLocation では保存した位置が無視される
         Width = _settings.WindowWidth;
         Height = _settings.WindowHeight;
         Left = _settings.WindowLeft;
@@ -720,12 +721,12 @@ public class MainForm : Form
     {
         // 日時入りの名前で新規ファイルを作り、既存ファイルを上書きしない。
         var stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
-        var newPath = Path.Combine(AppSettings.DefaultDataDir, $"memos_{stamp}.kdmemo");
+        var newPath = Path.Combine(AppSettings.DefaultDataDir, $"memos_{stamp}.kdmemo2");
         // 秒まで同じ名前のファイルがあれば連番を付ける
         int suffix = 2;
         while (File.Exists(newPath))
         {
-            newPath = Path.Combine(AppSettings.DefaultDataDir, $"memos_{stamp}_{suffix}.kdmemo");
+            newPath = Path.Combine(AppSettings.DefaultDataDir, $"memos_{stamp}_{suffix}.kdmemo2");
             suffix++;
         }
 
