@@ -17,6 +17,8 @@ public static class MemoLabelDialog
             Bold = source.Bold,
             Underline = source.Underline,
             ReverseColors = source.ReverseColors,
+            Checked = source.Checked,
+            Attachments = source.Attachments,
         };
 
         using var dlg = new Form

@@ -22,6 +22,8 @@ public abstract class AppTest : IDisposable
         DataDir = AppSettings.DefaultDataDir;
         Assert.StartsWith(_configHome, DataDir);
         Directory.CreateDirectory(DataDir);
+        // Mono のファイルダイアログは既定でデスクトップを開き、無ければ警告を出すので一時フォルダを指させる
+        File.WriteAllText(Path.Combine(_configHome, "user-dirs.dirs"), $"XDG_DESKTOP_DIR=\"{_configHome}\"\n");
     }
 
     public void Dispose()
@@ -91,6 +93,11 @@ public abstract class AppTest : IDisposable
         Column(column).Controls.Cast<Control>().Skip(1).Select(r => r.Controls.OfType<Label>().Single().Text).ToList();
 
     protected Label Memo(string label) => All(Table).OfType<Label>().Single(l => l.Text == label);
+
+    // ホバーで出るプレビュー本文
+    protected string Preview(string label) =>
+        ((ToolTip)typeof(MainForm).GetField("_previewTooltip", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form))
+            .GetToolTip(Memo(label));
 
     protected static void ColumnMenu(FlowLayoutPanel column, string text) => Find(column.ContextMenuStrip.Items, text).PerformClick();
 
