@@ -23,11 +23,7 @@ public sealed class AppSettings
     public string? LastOpenedFilePath { get; set; }
     public List<string> RecentFiles { get; set; } = new();
 
-    public static AppSettings Load()
-    {
-        if (!File.Exists(SettingsPath)) return new AppSettings();
-        return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath)) ?? new AppSettings();
-    }
+    public static AppSettings Load() => ReadJson<AppSettings>(SettingsPath) ?? new AppSettings();
 
     public void Save() => WriteJson(SettingsPath, this);
 
@@ -45,13 +41,12 @@ public sealed class AppSettings
     }
 
     // まだ無いファイルは空のメモ集として開き、最初の保存で書き出す。
-    public static MemoBoard LoadBoard(string path)
-    {
-        if (!File.Exists(path)) return new MemoBoard();
-        return JsonSerializer.Deserialize<MemoBoard>(File.ReadAllText(path)) ?? new MemoBoard();
-    }
+    public static MemoBoard LoadBoard(string path) => ReadJson<MemoBoard>(path) ?? new MemoBoard();
 
     public static void SaveBoard(MemoBoard board, string path) => WriteJson(path, board);
+
+    internal static T? ReadJson<T>(string path) where T : class =>
+        File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null;
 
     internal static void WriteJson<T>(string path, T value)
     {

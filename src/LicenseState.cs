@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace ObreRia;
@@ -19,11 +18,8 @@ public sealed class LicenseState
 
     public static LicenseState LoadOrInitialize()
     {
-        if (File.Exists(LicensePath))
-        {
-            var loaded = JsonSerializer.Deserialize<LicenseState>(File.ReadAllText(LicensePath));
-            if (loaded != null) return loaded;
-        }
+        var loaded = AppSettings.ReadJson<LicenseState>(LicensePath);
+        if (loaded != null) return loaded;
         // 初回起動: ここからトライアルを数える。
         var state = new LicenseState { TrialStartedUtc = DateTime.UtcNow };
         state.Save();
