@@ -889,7 +889,11 @@ public class MainForm : Form
 
     private void RenderBoard()
     {
+        // 前回の表は外すだけでは破棄されず、ツールチップにも登録されたまま残るので、ここで解放する
+        var oldControls = _boardPanel.Controls.Cast<Control>().ToList();
         _boardPanel.Controls.Clear();
+        _previewTooltip.RemoveAll();
+        oldControls.ForEach(DisposeBoardControl);
         _boardPanel.BackColor = EffectiveBackgroundColor;
         // ボードのカラム配列が、設定のカラム数に足りない場合は足す
         while (_board.Columns.Count < _board.ColumnCount)
@@ -995,6 +999,16 @@ public class MainForm : Form
         }
 
         _boardPanel.Controls.Add(table);
+    }
+
+    // 子孫ごと破棄する。右クリックメニューと、ラベルに作ったフォントは Control.Dispose() では破棄されない。
+    private static void DisposeBoardControl(Control control)
+    {
+        foreach (var child in control.Controls.Cast<Control>().ToList()) DisposeBoardControl(child);
+        var ownFont = control is Label ? control.Font : null;
+        control.ContextMenuStrip?.Dispose();
+        control.Dispose();
+        ownFont?.Dispose();
     }
 
     // -------- メモ項目 (テキストのみ、リンク化しない) --------

@@ -95,9 +95,10 @@ public abstract class AppTest : IDisposable
     protected Label Memo(string label) => All(Table).OfType<Label>().Single(l => l.Text == label);
 
     // ホバーで出るプレビュー本文
-    protected string Preview(string label) =>
-        ((ToolTip)typeof(MainForm).GetField("_previewTooltip", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form))
-            .GetToolTip(Memo(label));
+    protected string Preview(string label) => Tooltip.GetToolTip(Memo(label));
+
+    protected ToolTip Tooltip =>
+        (ToolTip)typeof(MainForm).GetField("_previewTooltip", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form);
 
     protected static void ColumnMenu(FlowLayoutPanel column, string text) => Find(column.ContextMenuStrip.Items, text).PerformClick();
 

@@ -18,7 +18,12 @@ public class BoardTests : AppTest
         Start();
         Answer(() => ColumnMenu(Column(1), "カラム見出しを設定"), Input("Alpha 見出し"));
 
+        // 打鍵ごとの再描画で、前の表のラベルとメニューは破棄されツールチップからも外れる
+        var oldLabel = Memo("beta");
+        var oldMenu = oldLabel.ContextMenuStrip;
         SearchBox.Text = "alpha";
+        Assert.True(oldLabel.IsDisposed && oldMenu.IsDisposed);
+        Assert.Equal("", Tooltip.GetToolTip(oldLabel));
         Assert.Equal("1 / 3 件", SearchStatus.Text);
         Assert.Equal(Color.Orange, Memo("alpha one").BackColor);
         Assert.Equal(Color.Yellow, Header(1).BackColor);
