@@ -934,9 +934,9 @@ public class MainForm : Form
             // カラム単位の右クリックで、メモ追加 / 見出し設定 / 見出し色 / 列の複製・削除ができる
             int columnIndex = colIdx; // capture
             var columnContextMenu = new ContextMenuStrip();
-            var absorbHeaderItem = new ToolStripMenuItem($"このカラムにメモ追加 (カラム {columnIndex + 1})");
-            absorbHeaderItem.Click += (s, e) => AddMemoToColumn(columnIndex);
-            columnContextMenu.Items.Add(absorbHeaderItem);
+            var addMemoItem = new ToolStripMenuItem($"このカラムにメモ追加 (カラム {columnIndex + 1})");
+            addMemoItem.Click += (s, e) => AddMemoToColumn(columnIndex);
+            columnContextMenu.Items.Add(addMemoItem);
             var setHeaderItem = new ToolStripMenuItem($"カラム見出しを設定 (カラム {columnIndex + 1})");
             setHeaderItem.Click += (s, e) =>
             {
@@ -972,8 +972,8 @@ public class MainForm : Form
                 ? (!string.IsNullOrEmpty(mc.HeaderColor) ? ColorTranslator.FromHtml(mc.HeaderColor) : ColorTranslator.FromHtml(_board.DefaultTextColor))
                 : Color.FromArgb(160, 160, 160);
             // 検索ヒット色: 見出しが検索にヒットしたら黄色背景 (今見ているヒットはオレンジ)
-            bool hitTopic = _searchHits.Any(h => h.columnIndex == columnIndex && h.itemIndex == -1);
-            bool isCurrentTopic = hitTopic && _searchCurrentIdx >= 0 && _searchHits[_searchCurrentIdx].columnIndex == columnIndex && _searchHits[_searchCurrentIdx].itemIndex == -1;
+            bool headerHit = _searchHits.Any(h => h.columnIndex == columnIndex && h.itemIndex == -1);
+            bool isCurrentHeader = headerHit && _searchCurrentIdx >= 0 && _searchHits[_searchCurrentIdx].columnIndex == columnIndex && _searchHits[_searchCurrentIdx].itemIndex == -1;
             string hdrText = headerDefined
                 ? $"{columnIndex + 1}: {mc.Header}"
                 : $"{columnIndex + 1}: [未設定]";
@@ -983,7 +983,7 @@ public class MainForm : Form
                 AutoSize = true,
                 ForeColor = hdrColor,
                 Font = new Font("Yu Gothic UI", 10, headerDefined ? FontStyle.Bold : FontStyle.Italic),
-                BackColor = isCurrentTopic ? Color.Orange : hitTopic ? Color.Yellow : EffectiveBackgroundColor,
+                BackColor = isCurrentHeader ? Color.Orange : headerHit ? Color.Yellow : EffectiveBackgroundColor,
             };
             headerLabel.ContextMenuStrip = columnContextMenu;
             panel.Controls.Add(headerLabel);
@@ -1081,9 +1081,9 @@ public class MainForm : Form
         openEditBtn.Click += (s, e) => OpenMemoEditWindow(item);
         menu.Items.Add(openEditBtn);
 
-        var editLegacyBtn = new ToolStripMenuItem("メモ名 / 色 / 表示属性を変更...");
-        editLegacyBtn.Click += (s, e) => EditMemoItem(col, item);
-        menu.Items.Add(editLegacyBtn);
+        var editLabelBtn = new ToolStripMenuItem("メモ名 / 色 / 表示属性を変更...");
+        editLabelBtn.Click += (s, e) => EditMemoItem(col, item);
+        menu.Items.Add(editLabelBtn);
 
         if (!string.IsNullOrEmpty(item.Content))
         {
@@ -1490,8 +1490,8 @@ public class MainForm : Form
                         if (differs)
                         {
                             // カラム見出しがあれば付加情報として表示
-                            string path = !string.IsNullOrEmpty(dCol!.Header) ? $"カラム {c + 1} ({dCol.Header})" : $"カラム {c + 1}";
-                            result.Add($"{path}: {diskItem.Label}");
+                            string columnName = !string.IsNullOrEmpty(dCol!.Header) ? $"カラム {c + 1} ({dCol.Header})" : $"カラム {c + 1}";
+                            result.Add($"{columnName}: {diskItem.Label}");
                         }
                     }
                 }
