@@ -667,7 +667,7 @@ public class MainForm : Form
         var helpMenu = new ToolStripMenuItem("ヘルプ(&H)");
         var aboutBtn = new ToolStripMenuItem("バージョン情報(&A)...");
         aboutBtn.Click += (s, e) => MessageBox.Show(this,
-            "ObrolinMemo-2 2026-v001.05\n\n" +
+            $"ObrolinMemo-2 {Version}\n\n" +
             "山田一郎による LLM 出力スニペット倉庫アプリ。ObrolinLink の兄弟製品。\n" +
             ".NET 9 / C# / WinForms",
             "バージョン情報",
