@@ -919,8 +919,6 @@ public class MainForm : Form
 
         for (int colIdx = 0; colIdx < _board.ColumnCount; colIdx++)
         {
-            var col = _board.Columns[colIdx];
-
             var panel = new FlowLayoutPanel
             {
                 FlowDirection = FlowDirection.TopDown,
